@@ -1,0 +1,14 @@
+namespace FlowIn.Models;
+
+using System.Text.Json.Serialization;
+
+public sealed class TimeEntryIntervalDto
+{
+    public DateTime StartedAtUtc { get; init; }
+    /// <summary>
+    /// Null when the interval has no end time.
+    /// </summary>
+    public DateTime? EndedAtUtc { get; init; }
+    public bool IsHomeOffice { get; init; }
+    public string Source { get; init; } = "";
+}
