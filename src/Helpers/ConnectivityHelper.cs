@@ -27,13 +27,13 @@ internal static class ConnectivityHelper
             return false;
         }
 
-        // Reachable means a TCP connect to port 443 that finishes within 5 s. No HTTP request is
+        // Reachable means a TCP connect to the URL's port (443 for https) that finishes within 5 s. No HTTP request is
         // sent, so this only checks that the host accepts connections.
         var timeout = TimeSpan.FromSeconds(5);
         using var tcp = new TcpClient();
         try
         {
-            var connectTask = tcp.ConnectAsync(host, 443, cancellationToken).AsTask();
+            var connectTask = tcp.ConnectAsync(host, uri.Port, cancellationToken).AsTask();
             var completed = await Task.WhenAny(connectTask, Task.Delay(timeout, cancellationToken)).ConfigureAwait(false);
             if (completed != connectTask)
             {

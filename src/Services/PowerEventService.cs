@@ -102,8 +102,8 @@ namespace FlowIn.Services
             {
                 // Blocks the calling thread for up to the power-event location timeout.
                 var coords = LocationHelper.TryGetCoordinatesBlocking(LocationHelper.PowerEventLocationTimeout);
-                lat = coords.Latitude;
-                lng = coords.Longitude;
+                lat = coords.Lat;
+                lng = coords.Lng;
             }
 
             // Timestamped at awaySinceUtc, so the exit is backdated to when the absence began.

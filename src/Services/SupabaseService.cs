@@ -71,8 +71,8 @@ public class SupabaseService : ISupabaseService
 
     public SupabaseService()
     {
-        _url = "https://project.example".TrimEnd('/');
-        _anonKey = "YOUR_SUPABASE_ANON_KEY";
+        _url = SupabaseConfig.Url.TrimEnd('/');
+        _anonKey = SupabaseConfig.AnonKey;
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         // Every request on _http carries the apikey header. Calls to the REST, RPC and storage
         // endpoints add only the Bearer token.
