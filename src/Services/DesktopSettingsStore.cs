@@ -7,7 +7,8 @@ using FlowIn.Models;
 namespace FlowIn.Services;
 
 /// <summary>
-/// Settings file for the desktop client. Every loaded value passes through ApplyProductDefaults.
+/// Settings file for the desktop client. Values never stored take the defaults of the DTO and of
+/// <see cref="DesktopSettings"/>.
 /// </summary>
 internal static class DesktopSettingsStore
 {
@@ -36,39 +37,24 @@ internal static class DesktopSettingsStore
         LocalStorePaths.EnsureRootExists();
         var path = LocalStorePaths.DesktopSettingsJsonPath;
         if (!File.Exists(path))
-            return ApplyProductDefaults(new DesktopSettings());
+            return new DesktopSettings();
         try
         {
             var json = File.ReadAllText(path);
             var dto = JsonSerializer.Deserialize<DesktopSettingsDto>(json, JsonOptions);
             if (dto == null)
-                return ApplyProductDefaults(new DesktopSettings());
-            return ApplyProductDefaults(new DesktopSettings
+                return new DesktopSettings();
+            return new DesktopSettings
             {
                 RunAtStartup = dto.RunAtStartup,
                 StartMinimizedToTray = dto.StartMinimizedToTray,
                 GpsEnabledForMarking = dto.GpsEnabledForMarking ?? true,
-            });
+            };
         }
         catch
         {
-            return ApplyProductDefaults(new DesktopSettings());
+            return new DesktopSettings();
         }
-    }
-
-    /// <summary>
-    /// Overrides whatever was stored with the fixed product values. The file is rewritten only when
-    /// something differed, so loading can also raise SettingsSaved.
-    /// </summary>
-    private static DesktopSettings ApplyProductDefaults(DesktopSettings settings)
-    {
-        var changed = !settings.RunAtStartup || !settings.GpsEnabledForMarking || settings.StartMinimizedToTray;
-        settings.RunAtStartup = true;
-        settings.GpsEnabledForMarking = true;
-        settings.StartMinimizedToTray = false;
-        if (changed)
-            Save(settings);
-        return settings;
     }
 
     public static void Save(DesktopSettings settings)
@@ -82,7 +68,7 @@ internal static class DesktopSettingsStore
         };
         var json = JsonSerializer.Serialize(dto, JsonOptions);
         File.WriteAllText(LocalStorePaths.DesktopSettingsJsonPath, json);
-        // Raised after every write, including the one made by Load through ApplyProductDefaults.
+        // Raised after every write.
         SettingsSaved?.Invoke();
     }
 }
