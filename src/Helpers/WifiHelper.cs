@@ -6,9 +6,12 @@ namespace FlowIn.Helpers;
 /// <summary>Nome (SSID) da rede Wi-Fi ligada, usado como prova de local nas marcações.</summary>
 public static class WifiHelper
 {
-    /// <summary>SSID da ligação à Internet atual, ou null (cabo, sem rede, erro). Nunca lança.</summary>
+    /// <summary>SSID da ligação à Internet atual, ou null (cabo, sem rede, erro, fora do Windows). Nunca lança.</summary>
     public static string? GetCurrentSsid()
     {
+        // Off Windows the WinRT projection loads but its runtime does not exist.
+        if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763))
+            return null;
         try
         {
             return ReadSsid();
@@ -19,7 +22,6 @@ public static class WifiHelper
         }
     }
 
-    // Kept apart so that a machine without the WinRT runtime fails inside the try above.
     [SupportedOSPlatform("windows10.0.17763.0")]
     private static string? ReadSsid()
     {
