@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using FlowIn.Models;
 using FlowIn.Services;
 using Microsoft.AspNetCore.Builder;
@@ -81,19 +82,12 @@ public abstract class StubTestBase : IAsyncLifetime
         return $"{B64("{\"alg\":\"HS256\",\"typ\":\"JWT\"}")}.{B64("{\"sub\":\"x\",\"exp\":" + exp + "}")}.c2lnbmF0dXJl";
     }
 
-    protected static UserSession WithAccessToken(UserSession s, string accessToken) => new()
+    protected static UserSession WithAccessToken(UserSession session, string accessToken)
     {
-        AccessToken = accessToken,
-        RefreshToken = s.RefreshToken,
-        UserId = s.UserId,
-        EmployeeId = s.EmployeeId,
-        CompanyId = s.CompanyId,
-        UserName = s.UserName,
-        UserEmail = s.UserEmail,
-        EmployeeFullName = s.EmployeeFullName,
-        EmployeePositionLabel = s.EmployeePositionLabel,
-        EmployeeTeamName = s.EmployeeTeamName
-    };
+        var copy = JsonSerializer.Deserialize<UserSession>(JsonSerializer.Serialize(session))!;
+        copy.AccessToken = accessToken;
+        return copy;
+    }
 
     /// <summary>Reads back from the stand-in what the program stored there.</summary>
     protected async Task<HttpResponseMessage> StubGetAsync(string pathAndQuery, UserSession session)
