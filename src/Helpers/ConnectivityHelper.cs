@@ -27,8 +27,8 @@ internal static class ConnectivityHelper
             return false;
         }
 
-        // Reachable means a TCP connect to the URL's port (443 for https) that finishes within 5 s. No HTTP request is
-        // sent, so this only checks that the host accepts connections.
+        // Reachable means a TCP connect to the URL's port (443 for https) that finishes within 5 s.
+        // No HTTP request is sent, so this only checks that the host accepts connections.
         var timeout = TimeSpan.FromSeconds(5);
         using var tcp = new TcpClient();
         try
