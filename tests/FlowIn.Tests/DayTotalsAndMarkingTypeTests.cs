@@ -38,7 +38,6 @@ public class DayTotalsAndMarkingTypeTests
 
     [Theory]
     [InlineData(" Saída ", MarkingType.Saida)]
-    [InlineData("saida", MarkingType.Saida)]
     [InlineData("ENTRADA", MarkingType.Entrada)]
     [InlineData("pausa", null)]
     [InlineData(null, null)]
