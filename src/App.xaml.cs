@@ -266,8 +266,7 @@ public partial class App : Application
         try { await _sync.QueueExitPunchAndTrySyncAsync(); }
         catch (Exception ex) { DiagnosticsLog.Error("exit", "Falha ao registar a saída no encerramento.", ex); }
         ShutdownGuard.Activate();
-        StopServices();
-        Shutdown();
+        Shutdown(); // OnExit stops and disposes the services.
     }
 
     protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
