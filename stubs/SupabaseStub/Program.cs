@@ -111,8 +111,8 @@ public static class StubServer
             var employeeId = (string?)body?["p_employee_id"] ?? "";
             lock (store.Gate)
             {
-                if (store.EmployeeOf(employeeId, (string)context.Items[UserIdKey]!) is null)
-                    return Error(StatusCodes.Status403Forbidden, "Colaborador não pertence ao utilizador autenticado.", "42501");
+                if (RefuseOthersEmployee(store, context, employeeId) is { } refused)
+                    return refused;
 
                 var eventAt = (string?)body!["p_event_at"] is { } at
                     ? DateTimeOffset.Parse(at, CultureInfo.InvariantCulture)
@@ -151,8 +151,8 @@ public static class StubServer
             var employeeId = (string?)body?["p_employee_id"] ?? "";
             lock (store.Gate)
             {
-                if (store.EmployeeOf(employeeId, (string)context.Items[UserIdKey]!) is null)
-                    return Error(StatusCodes.Status403Forbidden, "Colaborador não pertence ao utilizador autenticado.", "42501");
+                if (RefuseOthersEmployee(store, context, employeeId) is { } refused)
+                    return refused;
 
                 body!["received_at"] = DateTimeOffset.UtcNow.ToString("o");
                 store.LivePings.Add(body.AsObject());
@@ -245,6 +245,12 @@ public static class StubServer
         const string prefix = "/storage/v1/object/desktop-logs/";
         return Uri.UnescapeDataString(raw[(raw.IndexOf(prefix, StringComparison.Ordinal) + prefix.Length)..]);
     }
+
+    /// <summary>A 403 unless the employee belongs to the caller, as the RPCs' row checks answer.</summary>
+    private static IResult? RefuseOthersEmployee(StubStore store, HttpContext context, string employeeId) =>
+        store.EmployeeOf(employeeId, (string)context.Items[UserIdKey]!) is null
+            ? Error(StatusCodes.Status403Forbidden, "Colaborador não pertence ao utilizador autenticado.", "42501")
+            : null;
 
     private static IResult AuthError(string description) =>
         Results.Json(new { error = "invalid_grant", error_description = description }, statusCode: StatusCodes.Status400BadRequest);
