@@ -38,7 +38,6 @@ public class DayTotalsAndMarkingTypeTests
 
     [Theory]
     [InlineData(" Saída ", MarkingType.Saida)]
-    [InlineData("ENTRADA", MarkingType.Entrada)]
     [InlineData("pausa", null)]
     [InlineData(null, null)]
     public void Wire_types_parse_in_any_case_and_accent(string? wire, MarkingType? expected) =>

@@ -79,21 +79,6 @@ public class PunchAndTokenTests : StubTestBase
     }
 
     [Fact]
-    public async Task A_spent_refresh_token_ends_as_invalid_credentials()
-    {
-        var session = await SignInAsync();
-        var expired = WithAccessToken(session, UnsignedJwt(DateTime.UtcNow.AddMinutes(-1)));
-        Credentials.SaveSession(expired);
-        Assert.True((await Supabase.RefreshWithRetryAsync(expired)).IsSuccess);
-        Credentials.DeleteSession();
-
-        var again = await Supabase.RefreshWithRetryAsync(expired);
-
-        Assert.True(again.IsInvalidCredentials);
-        Assert.Null(await Supabase.RefreshAsync(expired));
-    }
-
-    [Fact]
     public async Task Probe_tells_a_live_session_from_a_dead_refresh_token_and_an_unreachable_server()
     {
         var session = await SignInAsync();

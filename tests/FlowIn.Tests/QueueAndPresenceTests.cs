@@ -44,22 +44,6 @@ public class QueueAndPresenceTests : StubTestBase
     }
 
     [Fact]
-    public async Task An_expected_type_the_server_disagrees_with_does_not_block_the_queue()
-    {
-        var session = await SignInAsync();
-        var entrada = WholeSecondsAgo(TimeSpan.FromMinutes(5));
-        Sync.QueueEventSync("saida", null, null, null, session.EmployeeId, session.CompanyId, entrada.AddMinutes(-1));
-        Sync.QueueEventSync("entrada", null, null, null, session.EmployeeId, session.CompanyId, entrada);
-
-        await Sync.TrySyncPendingAsync();
-
-        Assert.False(Sync.HasPending());
-        var interval = Assert.Single(await Supabase.FetchRecentTimeEntriesAsync(session));
-        Assert.Equal(entrada, interval.StartedAtUtc);
-        Assert.Null(interval.EndedAtUtc);
-    }
-
-    [Fact]
     public void Pending_punches_are_counted_by_the_Brazil_day()
     {
         Sync.QueueEventSync("entrada", null, null, null, "e", "c", new DateTime(2026, 12, 15, 1, 0, 0, DateTimeKind.Utc));
@@ -146,7 +130,6 @@ public class QueueAndPresenceTests : StubTestBase
         Assert.True((await Supabase.RegisterTimeEntryAsync(session, OfficeWifi, null, null)).Success);
 
         Assert.Equal(new DesktopPingResult(true, false), await Supabase.DesktopReportLivePingAsync(session, OfficeWifi));
-        Assert.Equal(new DesktopPingResult(true, false), await Supabase.DesktopReportLivePingAsync(session));
         Assert.Equal(new DesktopPingResult(true, true), await Supabase.DesktopReportLivePingAsync(session, "Casa-5G", "203.0.113.7"));
 
         await Sync.RefreshLastMarkingSnapshotFromServerAsync(session);

@@ -29,7 +29,7 @@ public abstract class StubTestBase : IAsyncLifetime
     protected SupabaseService Supabase { get; private set; } = null!;
     protected SyncService Sync { get; private set; } = null!;
 
-    public async Task InitializeAsync()
+    public async ValueTask InitializeAsync()
     {
         if (Directory.Exists(LocalStorePaths.RootDirectory))
             Directory.Delete(LocalStorePaths.RootDirectory, recursive: true);
@@ -43,7 +43,7 @@ public abstract class StubTestBase : IAsyncLifetime
         Sync = new SyncService(Supabase, Credentials);
     }
 
-    public async Task DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         if (_stub is not null)
             await _stub.DisposeAsync();
