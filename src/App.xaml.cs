@@ -122,6 +122,7 @@ public partial class App : Application
         {
             UpdateCheckLogger.Error("Falha ao instalar a atualização pendente", ex);
             try { File.Delete(path); } catch { }
+            try { File.Delete(LocalStorePaths.UpdateAppliedMarkerFile); } catch { }
             return false;
         }
     }

@@ -162,7 +162,7 @@ public sealed class AutoUpdateService
         UpdateManifest? manifest;
         try
         {
-            UpdateCheckLogger.Info($"Buscando manifest: https://updates.example/storage/v1/object/public/flowin-updates/manifest.json");
+            UpdateCheckLogger.Info($"Buscando manifest: {SupabaseConfig.UpdateManifestUrl}");
             manifest = await FetchManifestAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
@@ -224,7 +224,7 @@ public sealed class AutoUpdateService
         // The 10-second token limits the manifest request independently of the client's 15-minute
         // timeout.
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        var json = await _http.GetStringAsync("https://updates.example/storage/v1/object/public/flowin-updates/manifest.json", cts.Token).ConfigureAwait(false);
+        var json = await _http.GetStringAsync(SupabaseConfig.UpdateManifestUrl, cts.Token).ConfigureAwait(false);
         // A JSON body of "null" deserializes to null; the caller treats that as an invalid
         // manifest.
         return JsonSerializer.Deserialize<UpdateManifest>(json);
