@@ -148,8 +148,8 @@ public class SupabaseService : ISupabaseService
     public async Task<UserSession?> RefreshAsync(UserSession session)
     {
         // With no cancellation token, a null result means only invalid credentials or a network
-        // failure.
-        var result = await RefreshSingleFlightAsync(session, CancellationToken.None).ConfigureAwait(false);
+        // failure. The server has just rejected this session's token, so it never counts as fresh.
+        var result = await RefreshSingleFlightAsync(session, CancellationToken.None, session.AccessToken).ConfigureAwait(false);
         return result.Session;
     }
 
@@ -162,7 +162,8 @@ public class SupabaseService : ISupabaseService
     ///
     /// Reentry guard: depois de adquirir o lock, se a ÚLTIMA sessão salva em disco
     /// (via <see cref="SessionLoader"/>) já tem access_token fresh (≥ 60s
-    /// de margem), devolve essa sessão sem disparar HTTP — outra chamada acabou de
+    /// de margem) e não é o token que o servidor acabou de rejeitar, devolve essa
+    /// sessão sem disparar HTTP — outra chamada acabou de
     /// renovar e propagar via OnSessionRefreshed.
     ///
     /// Backoff: até 3 tentativas com delays 0s, 5s, 15s entre elas (mesmos números
@@ -173,7 +174,8 @@ public class SupabaseService : ISupabaseService
         return await RefreshSingleFlightAsync(session, ct).ConfigureAwait(false);
     }
 
-    private async Task<SilentRefreshResult> RefreshSingleFlightAsync(UserSession session, CancellationToken ct)
+    private async Task<SilentRefreshResult> RefreshSingleFlightAsync(UserSession session, CancellationToken ct,
+        string? rejectedAccessToken = null)
     {
         try
         {
@@ -194,8 +196,9 @@ public class SupabaseService : ISupabaseService
             // The guard uses a 60-second margin, narrower than the callers' windows. If the token
             // has 200 s left, EnsureFresh (300 s) forwards here, this check sees it as fresh, and
             // it returns the same session with no POST. The refresh token is only spent when under
-            // 60 s remain.
-            if (!AccessTokenNeedsProactiveRefresh(current.AccessToken, skewSeconds: 60))
+            // 60 s remain. A token the server rejected is refreshed however long it has left.
+            if (!AccessTokenNeedsProactiveRefresh(current.AccessToken, skewSeconds: 60) &&
+                current.AccessToken != rejectedAccessToken)
             {
                 return SilentRefreshResult.Success(current);
             }
@@ -218,7 +221,8 @@ public class SupabaseService : ISupabaseService
                     var now = SessionLoader?.Invoke();
                     // The disk is re-read only after a delay, so the first attempt always uses the
                     // session from the guard above.
-                    if (now != null && !AccessTokenNeedsProactiveRefresh(now.AccessToken, skewSeconds: 60))
+                    if (now != null && !AccessTokenNeedsProactiveRefresh(now.AccessToken, skewSeconds: 60) &&
+                        now.AccessToken != rejectedAccessToken)
                     {
                         return SilentRefreshResult.Success(now);
                     }

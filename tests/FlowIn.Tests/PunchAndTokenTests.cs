@@ -66,7 +66,7 @@ public class PunchAndTokenTests : StubTestBase
     }
 
     [Fact]
-    public async Task A_rejected_token_is_retried_once_with_the_fresh_stored_session()
+    public async Task A_rejected_token_is_retried_once_with_the_fresh_stored_session_or_a_refreshed_one()
     {
         var session = await SignInAsync();
         var forged = WithAccessToken(session, UnsignedJwt(DateTime.UtcNow.AddHours(1)));
@@ -76,6 +76,11 @@ public class PunchAndTokenTests : StubTestBase
         Assert.Single(await Supabase.FetchRecentTimeEntriesAsync(session));
         // The stored session was fresh, so no refresh token was spent.
         Assert.Equal(session.RefreshToken, Credentials.LoadSession()!.RefreshToken);
+
+        // The stored session holds the rejected token too, though it does not expire for an hour.
+        Credentials.SaveSession(forged);
+        Assert.True((await Supabase.RegisterTimeEntryAsync(forged, null, null, null)).Success);
+        Assert.NotEqual(session.RefreshToken, Credentials.LoadSession()!.RefreshToken);
     }
 
     [Fact]
