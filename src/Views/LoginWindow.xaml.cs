@@ -43,6 +43,8 @@ namespace FlowIn.Views
         /// </summary>
         private async Task DoLoginAsync()
         {
+            // Enter still reaches here while the disabled button shows a login in flight.
+            if (!BtnLogin.IsEnabled) return;
             var email = TxtEmail.Text.Trim();
             var password = GetPassword();
             if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
