@@ -213,7 +213,8 @@ public sealed class AutoUpdateService
         UpdateCheckLogger.Info($"pending_update.json gravado. UpdateReady sendo disparado para v{manifest.Version}.");
 
         // UpdateReady is raised on the UI thread, and only after the pending file has been
-        // written.
+        // written. CheckFinished is queued first, so hiding the status does not hide this message.
+        FireCheckFinished();
         await UiDispatcher.InvokeAsync(() => UpdateReady?.Invoke(manifest.Version));
     }
 
