@@ -67,6 +67,11 @@ namespace FlowIn.Services
                     DataProtectionScope.CurrentUser);
                 return JsonSerializer.Deserialize<UserSession>(Encoding.UTF8.GetString(raw));
             }
+            catch (IOException)
+            {
+                // A file locked by a save in progress is not corrupt; it stays for the next load.
+                return null;
+            }
             catch
             {
                 DeleteSession();
