@@ -154,6 +154,7 @@ namespace FlowIn.Services
 
         private void KickOffDelayedEntradaAsync()
         {
+            CancellationToken token;
             lock (_disposeLock)
             {
                 // A new schedule replaces the previous one: the old delay is cancelled and its
@@ -161,9 +162,9 @@ namespace FlowIn.Services
                 _resumeCts?.Cancel();
                 _resumeCts?.Dispose();
                 _resumeCts = new CancellationTokenSource();
+                token = _resumeCts.Token;
             }
 
-            var token = _resumeCts.Token;
             var generation = Interlocked.Increment(ref _delayedEntradaGeneration);
             // Continuations run asynchronously, so code awaiting the flow does not run inline
             // inside the finally block below.
@@ -210,7 +211,7 @@ namespace FlowIn.Services
                     // Sempre completar, mesmo em OperationCanceledException.
                     flowTcs.TrySetResult(true);
                 }
-            }, token);
+            });
         }
 
         public void ScheduleStartupEntrada() => KickOffDelayedEntradaAsync();
