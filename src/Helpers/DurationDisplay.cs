@@ -15,6 +15,6 @@ public static class DurationDisplay
         }
 
         // Partial minutes round up: 61 s → 2, 0.5 s → 1, 120 s → 2.
-        return (int)System.Math.Ceiling(totalSeconds / 60.0);
+        return (int)Math.Ceiling(totalSeconds / 60.0);
     }
 }

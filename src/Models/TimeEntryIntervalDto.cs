@@ -1,7 +1,5 @@
 namespace FlowIn.Models;
 
-using System.Text.Json.Serialization;
-
 public sealed class TimeEntryIntervalDto
 {
     public DateTime StartedAtUtc { get; init; }

@@ -61,7 +61,7 @@ public class SupabaseService : ISupabaseService
     /// antes de disparar o POST de refresh: se outra chamada concorrente já renovou,
     /// podemos reaproveitar a sessão sem gastar o refresh_token.
     /// </summary>
-    public Func<FlowIn.Models.UserSession>? SessionLoader { get; set; }
+    public Func<UserSession>? SessionLoader { get; set; }
 
     /// <summary>
     /// One permit, and one gate per instance. Refreshes are serialized only among calls on the same
@@ -537,7 +537,7 @@ public class SupabaseService : ISupabaseService
             p_event_at = eventAtUtc.HasValue ? ToUtcIso(eventAtUtc.Value) : null,
             // Reforço anti-corrida (paridade Android performTimeEntry).
             // Quando null → JSON null explícito (paridade com RegisterRpcJsonOpts).
-            p_expected_type = string.IsNullOrWhiteSpace(expectedType) ? null : expectedType!.Trim()
+            p_expected_type = string.IsNullOrWhiteSpace(expectedType) ? null : expectedType.Trim()
         }, RegisterRpcJsonOpts);
 
         var req = new HttpRequestMessage(HttpMethod.Post, _url + "/rest/v1/rpc/register_time_entry");
@@ -618,7 +618,7 @@ public class SupabaseService : ISupabaseService
         var body = JsonSerializer.Serialize(new
         {
             p_employee_id = session.EmployeeId,
-            p_app_version = FlowIn.Helpers.AppVersion.GetDisplayVersion(),
+            p_app_version = AppVersion.GetDisplayVersion(),
             p_ip_address = publicIp,
             // Sem wifi → JSON null explícito.
             p_wifi_ssid = wifiSsid,
@@ -748,7 +748,7 @@ public class SupabaseService : ISupabaseService
         var payload = JsonSerializer.Serialize(records.Select(r => new
         {
             employee_id = session.EmployeeId,
-            company_id = string.IsNullOrWhiteSpace(session.CompanyId) ? (string?)null : session.CompanyId,
+            company_id = string.IsNullOrWhiteSpace(session.CompanyId) ? null : session.CompanyId,
             logged_at = ToUtcIso(r.LoggedAtUtc),
             level = r.Level,
             @event = r.Event,
@@ -955,14 +955,14 @@ public class SupabaseService : ISupabaseService
 
     // ── Resiliência de Token JWT ──────────────────────────────────────────────
     // Disparado com a UserSession renovada sempre que um refresh tem sucesso.
-    public Action<FlowIn.Models.UserSession>? OnSessionRefreshed { get; set; }
+    public Action<UserSession>? OnSessionRefreshed { get; set; }
 
     /// <summary>
     /// Refresca o token se expirar nos próximos 5 min (paridade Android: 300L).
     /// Chamado por fluxos CRÍTICOS (register, fetch recentes, replay de fila).
     /// Encaminha para <see cref="RefreshSingleFlightAsync"/>.
     /// </summary>
-    private async Task<FlowIn.Models.UserSession?> EnsureFreshSessionOrNullAsync(FlowIn.Models.UserSession session)
+    private async Task<UserSession?> EnsureFreshSessionOrNullAsync(UserSession session)
     {
         // 300-second margin: a token expiring within five minutes goes to the single-flight path.
         if (!AccessTokenNeedsProactiveRefresh(session.AccessToken, skewSeconds: 300))

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.IO;
-using FlowIn;
 using FlowIn.Helpers;
-using System.Text.Json.Serialization;
 using FlowIn.Models;
 
 namespace FlowIn.Services;

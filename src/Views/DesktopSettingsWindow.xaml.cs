@@ -58,7 +58,7 @@ namespace FlowIn.Views
         private void OnNetworkAvailabilityChanged(object? sender, NetworkAvailabilityEventArgs e)
         {
             _ = Dispatcher.BeginInvoke(
-                new Func<System.Threading.Tasks.Task>(RefreshDiagnosticsConnectivityAsync));
+                new Func<Task>(RefreshDiagnosticsConnectivityAsync));
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace FlowIn.Views
         /// token check drops a result that finishes after a newer call or after the window closed.
         /// ConfigureAwait(true) resumes on the UI thread for the control updates.
         /// </summary>
-        private async System.Threading.Tasks.Task RefreshDiagnosticsConnectivityAsync()
+        private async Task RefreshDiagnosticsConnectivityAsync()
         {
             _connectivityCts?.Cancel();
             _connectivityCts?.Dispose();
@@ -214,7 +214,7 @@ namespace FlowIn.Views
             {
                 // The zip is built on the thread pool so reading and compressing logs does not
                 // block the UI.
-                byte[] zip = await System.Threading.Tasks.Task.Run(() => BuildLogsZip(files));
+                byte[] zip = await Task.Run(() => BuildLogsZip(files));
                 var emailSeg = SanitizeStorageSegment(session.UserEmail);
                 // Path shape is <EmployeeId>/<email segment>_yyyyMMdd-HHmmss.zip in local time.
                 // Two sends within the same second produce the same name.

@@ -95,7 +95,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static string BuildHeaderSubtitle(UserSession session)
     {
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         if (!string.IsNullOrWhiteSpace(session.EmployeePositionLabel))
             parts.Add(session.EmployeePositionLabel.Trim());
         if (!string.IsNullOrWhiteSpace(session.EmployeeTeamName))
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Reconfere cadastro no servidor e atualiza sessão local + cabeçalho.</summary>
-    private async System.Threading.Tasks.Task RefreshEmployeeHeaderFromServerAsync()
+    private async Task RefreshEmployeeHeaderFromServerAsync()
     {
         try
         {
