@@ -90,8 +90,7 @@ public sealed class AutoUpdateService
             return;
         // Next's upper bound is exclusive, hence the +1. The delay falls between 10,000 and 60,000
         // ms inclusive.
-        var maxSec = Math.Max(10, 60);
-        var delayMs = Random.Shared.Next(10_000, maxSec * 1000 + 1);
+        var delayMs = Random.Shared.Next(10_000, 60_000 + 1);
         try
         {
             await Task.Delay(delayMs).ConfigureAwait(false);

@@ -142,7 +142,7 @@ namespace FlowIn.Services
                 });
             }
 
-            KickOffDelayedEntradaAsync();
+            KickOffDelayedEntrada();
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace FlowIn.Services
         public Task WaitForScheduledPresenceFlowAsync()
             => Volatile.Read(ref _scheduledPresenceFlowTcs)?.Task ?? Task.CompletedTask;
 
-        private void KickOffDelayedEntradaAsync()
+        private void KickOffDelayedEntrada()
         {
             CancellationToken token;
             lock (_disposeLock)
@@ -214,7 +214,7 @@ namespace FlowIn.Services
             });
         }
 
-        public void ScheduleStartupEntrada() => KickOffDelayedEntradaAsync();
+        public void ScheduleStartupEntrada() => KickOffDelayedEntrada();
 
         public void Dispose()
         {

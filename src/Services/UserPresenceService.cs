@@ -212,7 +212,7 @@ public sealed class UserPresenceService : IDisposable
             // Returns shorter than the grace that were never committed raise nothing here, and
             // OnBecamePresent is not raised at startup.
             if (duration >= InternalAppConfiguration.PresenceAwayGrace || persisted.ExitCommitted)
-                RaiseUserReturnedAsync(duration, since, persisted.ExitCommitted);
+                RaiseUserReturned(duration, since, persisted.ExitCommitted);
             return;
         }
 
@@ -421,7 +421,7 @@ public sealed class UserPresenceService : IDisposable
             // With a 10-minute grace, a 4-minute uncommitted absence raises only OnBecamePresent;
             // a 12-minute absence also raises OnUserReturned.
             if (duration >= InternalAppConfiguration.PresenceAwayGrace || committed)
-                RaiseUserReturnedAsync(duration, since, committed);
+                RaiseUserReturned(duration, since, committed);
             var becamePresent = OnBecamePresent;
             if (becamePresent is not null)
                 _dispatcher?.BeginInvoke(becamePresent);
@@ -472,7 +472,7 @@ public sealed class UserPresenceService : IDisposable
         OnAwayCommitted?.Invoke(_awayReason, _awaySinceUtc);
     }
 
-    private void RaiseUserReturnedAsync(TimeSpan duration, DateTime sinceUtc, bool committed)
+    private void RaiseUserReturned(TimeSpan duration, DateTime sinceUtc, bool committed)
     {
         var handler = OnUserReturned;
         if (handler is null)
