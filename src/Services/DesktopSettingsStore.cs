@@ -12,7 +12,7 @@ namespace FlowIn.Services;
 /// </summary>
 internal static class DesktopSettingsStore
 {
-    internal static event Action SettingsSaved;
+    internal static event Action? SettingsSaved;
 
     private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
     {

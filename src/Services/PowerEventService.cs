@@ -17,9 +17,9 @@ namespace FlowIn.Services
         private readonly CredentialService _credentials;
 
         public int StartupDelaySeconds { get; set; } = 30;
-        public event Action<string> OnStatusChanged;
+        public event Action<string>? OnStatusChanged;
 
-        private CancellationTokenSource _resumeCts;
+        private CancellationTokenSource? _resumeCts;
         private readonly object _disposeLock = new object();
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace FlowIn.Services
         /// number does nothing, even if its cancellation was missed.
         /// </summary>
         private int _delayedEntradaGeneration;
-        private TaskCompletionSource<bool> _scheduledPresenceFlowTcs;
+        private TaskCompletionSource<bool>? _scheduledPresenceFlowTcs;
 
         public PowerEventService(SyncService sync, CredentialService credentials)
         {

@@ -61,7 +61,7 @@ public class SupabaseService : ISupabaseService
     /// antes de disparar o POST de refresh: se outra chamada concorrente já renovou,
     /// podemos reaproveitar a sessão sem gastar o refresh_token.
     /// </summary>
-    public Func<UserSession>? SessionLoader { get; set; }
+    public Func<UserSession?>? SessionLoader { get; set; }
 
     /// <summary>
     /// One permit, and one gate per instance. Refreshes are serialized only among calls on the same
@@ -774,7 +774,7 @@ public class SupabaseService : ISupabaseService
         }
     }
 
-    private static JsonElement? TryParseJsonElement(string json)
+    private static JsonElement? TryParseJsonElement(string? json)
     {
         if (string.IsNullOrWhiteSpace(json))
         {
