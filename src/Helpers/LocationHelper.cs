@@ -270,7 +270,6 @@ public static class LocationHelper
             return null;
         }
 
-        var acc = pos.Coordinate.Accuracy;
-        return (lat, lng, acc);
+        return (lat, lng, pos.Coordinate.Accuracy);
     }
 }
