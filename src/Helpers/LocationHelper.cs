@@ -6,8 +6,6 @@ using Windows.Devices.Geolocation;
 using System.Windows;
 using System.Windows.Threading;
 
-// Precisão deliberadamente reduzida: `PositionAccuracy.Default` com meta de 35 m evita acionar o
-// chip GPS sem necessidade; uma posição aproximada basta para a marcação.
 namespace FlowIn.Helpers;
 
 public static class LocationHelper
@@ -212,6 +210,8 @@ public static class LocationHelper
         }
     }
 
+    // Precisão deliberadamente reduzida: `PositionAccuracy.Default` com meta de 35 m evita acionar o
+    // chip GPS sem necessidade; uma posição aproximada basta para a marcação.
     private static Geolocator BuildMarkingLocator() => new()
     {
         DesiredAccuracy = PositionAccuracy.Default,
